@@ -159,7 +159,7 @@ namespace ElleVia.WA.account
                                 dvConfirmed.RowFilter = "ConfirmStatus = 'CDM-Success'";
                                 DataTable dtConfirmed = dvConfirmed.ToTable();
                                 if (dtConfirmed.Rows.Count > 0)
-                                    FT.GenericBL.GenericMethods.UpdateEDISApprovedQuantity(dsRespData.Tables[0], dsRespData.Tables[1], true);
+                                    FT.GenericBL.GenericMethods.UpdateEDISApprovedQuantity(dtConfirmed, dsRespData.Tables[1], true);
                             }
                         }
                         else
@@ -215,7 +215,8 @@ namespace ElleVia.WA.account
                             }
                         }
 
-                        strRespJson = JsonConvert.SerializeObject(ednsdlReqResp);
+                        if (!string.IsNullOrWhiteSpace(jsonData))
+                            strRespJson = JsonConvert.SerializeObject(ednsdlReqResp);
                         try
                         {
                             if (ConfigurationManager.AppSettings["EDIS_POST_RESPONSE_URL"] != null && ConfigurationManager.AppSettings["EDIS_POST_RESPONSE_URL"] != "" && strRespJson != "")
@@ -258,6 +259,7 @@ namespace ElleVia.WA.account
                                     Stream requestStream = webRequest.GetRequestStream();
                                     requestStream.Write(postBytes, 0, postBytes.Length);
                                     requestStream.Close();
+                                    webRequest.GetResponse().Close();
                                 }
                             }
                         }

@@ -1,0 +1,7 @@
+namespace FT.Constant
+{
+    public static class Constants
+    {
+        public const string C_S_NSDL = "NSDL";
+    }
+}
