@@ -12,8 +12,7 @@ for i in $(seq 30); do mysqladmin ping >/dev/null 2>&1 && break; sleep 1; done
 mysql -e "CREATE DATABASE IF NOT EXISTS webadmin; CREATE USER IF NOT EXISTS webadmin@'127.0.0.1' IDENTIFIED BY 'webadmin';
 GRANT ALL ON webadmin.* TO webadmin@'127.0.0.1';"
 mysql webadmin <db/webadmin.sql
-[ -f "$run/nginx.pid" ] && nginx -c "$run/nginx.conf" -s stop 2>/dev/null || true
-pkill -f 'stubs/cp_receiver.py|fastcgi-mono-server4' || true
+pkill -f 'stubs/cp_receiver.py|fastcgi-mono-server4|run/nginx.conf' || true
 sleep 1
 nohup python3 stubs/cp_receiver.py 8091 "$run/cp.txt" >"$run/cp_receiver.log" 2>&1 &
 nohup fastcgi-mono-server4 /applications=/:"$site"/ /socket=tcp:127.0.0.1:9000 >"$run/fastcgi.log" 2>&1 &
