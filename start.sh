@@ -3,7 +3,7 @@
 # fastcgi-mono-server4 and nginx in front of it; then prints the page's URL. Run it again to restart.
 set -e
 cd "$(dirname "$0")"
-root=$PWD run=$PWD/run site=$PWD/src/ElleVia.WA
+run=$PWD/run site=$PWD/src/ElleVia.WA
 url=http://127.0.0.1:8090/app/edis/edisnsdlgatewayresponse.aspx
 mkdir -p "$run" "$site/App_Data"
 dotnet build "$site" -nologo -v q
