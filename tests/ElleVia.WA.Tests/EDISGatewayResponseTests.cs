@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Web;
 using MySqlConnector;
 using Xunit;
 
@@ -45,8 +46,9 @@ namespace ElleVia.WA.Tests
 
         object Stored(string column, string brokerOrdrNo) => Sql($"SELECT {column} FROM EDISResponse WHERE BrokerOrdrNo = '{brokerOrdrNo}'");
 
-        static JsonElement Cp(string brokerOrdrNo) => File.ReadLines(CpFile).Where(l => l.Contains($"\"BrokerOrdrNo\":\"{brokerOrdrNo}\""))
-            .Select(l => JsonDocument.Parse(l.Substring("Response=".Length)).RootElement).Single();
+        // the CP reads the body as a form, its JSON in the field Response
+        static JsonElement Cp(string brokerOrdrNo) => File.ReadLines(CpFile).Select(l => HttpUtility.ParseQueryString(l)["Response"])
+            .Where(r => r.Contains($"\"BrokerOrdrNo\":\"{brokerOrdrNo}\"")).Select(r => JsonDocument.Parse(r).RootElement).Single();
 
         void AssertCp(JsonElement cp, string status, string transactionType)
         {
@@ -80,12 +82,12 @@ namespace ElleVia.WA.Tests
             for (int i = 1; i <= 3; i++)
             {
                 InsertRequest(Ref + i);
-                Post("{\"status\":\"05\",\"error\":\"Declined by client\"}", Ref + i);
+                Post("{\"status\":\"05\",\"error\":\"Declined: A&B Ltd, 10+5 shares, 100% blocked\"}", Ref + i);
                 Assert.Equal("Failure", Stored("Status", Ref + i));
                 Assert.Equal("05", Stored("StatusCode", Ref + i));
                 JsonElement cp = Cp(Ref + i);
                 Assert.Equal("Failure", cp.GetProperty("Status").GetString());
-                Assert.Equal("Declined by client", cp.GetProperty("Remark").GetString());
+                Assert.Equal("Declined: A&B Ltd, 10+5 shares, 100% blocked", cp.GetProperty("Remark").GetString());
             }
             Assert.Equal(0L, Sql($"SELECT COUNT(*) FROM EDISApprovedQty WHERE UserId = '{User}'"));
         }

@@ -251,7 +251,7 @@ namespace ElleVia.WA.account
                                     webRequest.Method = "POST";
                                     webRequest.ContentType = "application/x-www-form-urlencoded";
                                     webRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; SV1; CK={CVxk71YSfgiE6+6P6ftT7lWzblrdvMbRqavYf/6OcMIH8wfE6iK7TNkcwFAsxeChX7qRAlQhvPWso3KI6Jthvnvls9scl+OnAEhsgv+tuvs=}; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
-                                    string strPostData = "Response=" + JsonConvert.SerializeObject(objPostResponse);
+                                    string strPostData = "Response=" + HttpUtility.UrlEncode(JsonConvert.SerializeObject(objPostResponse));
                                     ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS RESPONSE TO URL: ", strPostData.ToString());
                                     byte[] postBytes = Encoding.UTF8.GetBytes(strPostData.ToString());
                                     webRequest.ContentLength = postBytes.Length;
