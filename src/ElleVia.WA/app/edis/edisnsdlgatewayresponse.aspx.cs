@@ -42,7 +42,7 @@ namespace ElleVia.WA.account
                     string strRespJson = string.Empty;
                     string strPostUrl = string.Empty;
                     DataSet dsRespData = null;
-                    string strJsonTYpe = string.Empty;
+                    string strJsonType = string.Empty;
                     Database oDbWebAdmin = DatabaseFactory.CreateDatabase(GenericConfigManager.WEBADMIN_CONN_STRING);
                     Request.InputStream.Position = 0;
                     using (var reader = new StreamReader(Context.Request.InputStream))
@@ -56,7 +56,7 @@ namespace ElleVia.WA.account
                     if (!string.IsNullOrWhiteSpace(strRequestReference) && !string.IsNullOrWhiteSpace(jsonData))
                     {
                         #region "transaction Response"
-                        strJsonTYpe = "Authenticate";
+                        strJsonType = "Authenticate";
                         dynamic statusConvert = JsonConvert.DeserializeObject(jsonData);
                         #region "Success"
                         status = Convert.ToString(statusConvert.status) == "00" ? "success" : "failure";
@@ -111,7 +111,7 @@ namespace ElleVia.WA.account
                     #region "Revoke Response"
                     else if (!string.IsNullOrWhiteSpace(jsonData))
                     {
-                        strJsonTYpe = "Revoke";
+                        strJsonType = "Revoke";
                         dynamic statusConvert = JsonConvert.DeserializeObject(jsonData);
                         NSDLRevokeRespDtls revokeParsedData = JsonConvert.DeserializeObject<NSDLRevokeRespDtls>(jsonData);
 
@@ -174,35 +174,35 @@ namespace ElleVia.WA.account
                         if (!string.IsNullOrWhiteSpace(strxmldata) && dsRespData != null && dsRespData.Tables.Count > 0 && dsRespData.Tables[0].Rows.Count > 0)
                         {
                             dsRespData.Tables[0].Columns.Add("ErrorDesc");
-                            for (int tUpdPap = 0; tUpdPap < dsRespData.Tables[0].Rows.Count; tUpdPap++)
+                            for (int iRow = 0; iRow < dsRespData.Tables[0].Rows.Count; iRow++)
                             {
-                                if (Convert.ToString(dsRespData.Tables[0].Rows[tUpdPap]["Status"]).ToUpper() == "Failure".ToUpper())
+                                if (Convert.ToString(dsRespData.Tables[0].Rows[iRow]["Status"]).ToUpper() == "Failure".ToUpper())
                                 {
-                                    string[] aryTemp = Convert.ToString(dsRespData.Tables[0].Rows[tUpdPap]["StatusCode"]).Split('-');
-                                    string strConfStat = Convert.ToString(dsRespData.Tables[0].Rows[tUpdPap]["ConfirmStatus"]);
+                                    string[] aryTemp = Convert.ToString(dsRespData.Tables[0].Rows[iRow]["StatusCode"]).Split('-');
+                                    string strConfStat = Convert.ToString(dsRespData.Tables[0].Rows[iRow]["ConfirmStatus"]);
 
                                     if (strConfStat.Contains("CDM"))
                                     {
                                         if (aryTemp[0] != "" && dicErrorCodes.ContainsKey("R" + aryTemp[0]))
-                                            dsRespData.Tables[0].Rows[tUpdPap]["ErrorDesc"] = dicErrorCodes["R" + aryTemp[0]];
+                                            dsRespData.Tables[0].Rows[iRow]["ErrorDesc"] = dicErrorCodes["R" + aryTemp[0]];
                                     }
                                     else
                                     {
                                         if (aryTemp.Length > 1 && aryTemp[1] != "" && dicErrorCodes.ContainsKey(aryTemp[1]))
-                                            dsRespData.Tables[0].Rows[tUpdPap]["ErrorDesc"] = dicErrorCodes[aryTemp[1]];
+                                            dsRespData.Tables[0].Rows[iRow]["ErrorDesc"] = dicErrorCodes[aryTemp[1]];
                                     }
                                 }
                             }
                             ednsdlReqResp.ScripDetails = JsonConvert.SerializeObject(dsRespData.Tables[0]);
                         }
 
-                        EDISAPIResposne objIstekRevRespEDIS = new EDISAPIResposne();
+                        EDISAPIResposne objEDISAPIResp = new EDISAPIResposne();
                         if (ednsdlReqResp.Depository == Constants.C_S_NSDL && strEDISRefNo != "" && strEDISRefNo != null && dicRequests.ContainsKey(strEDISRefNo))
                         {
-                            objIstekRevRespEDIS = dicRequests[strEDISRefNo];
+                            objEDISAPIResp = dicRequests[strEDISRefNo];
                             dicRequests.Remove(strEDISRefNo);
                         }
-                        if (objIstekRevRespEDIS != null)
+                        if (objEDISAPIResp != null)
                         {
                             if (ednsdlReqResp.UserId == null || ednsdlReqResp.GroupId == null || ednsdlReqResp.ReqId == null)
                             {
@@ -240,7 +240,7 @@ namespace ElleVia.WA.account
                                     ednsdlReqResp.ReqId,
                                     ednsdlReqResp.UserId,
                                     ednsdlReqResp.GroupId,
-                                    TransactionType = strJsonTYpe
+                                    TransactionType = strJsonType
                                 };
                                 if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["EDIS_POST_RESPONSE_URL"]))
                                 {
