@@ -50,7 +50,7 @@ namespace ElleVia.WA.account
                         jsonData = reader.ReadToEnd();
                     }
                     ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS NSDL Response data= ", jsonData);
-                    string strRequestReference = Convert.ToString(Request.Headers["requestReference"]);
+                    string strRequestReference = Request.Headers["requestReference"];
                     EDISReqResp ednsdlReqResp = new EDISReqResp();
                     ednsdlReqResp.Depository = Constants.C_S_NSDL;
                     if (!string.IsNullOrWhiteSpace(strRequestReference) && !string.IsNullOrWhiteSpace(jsonData))
@@ -91,8 +91,8 @@ namespace ElleVia.WA.account
                         #endregion
                         if (ednsdlReqResp.Status.ToUpper() == "Success".ToUpper())
                         {
-                            ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS DB Insertion: ", "RefNum:" + ednsdlReqResp.RefNum + " - dpid:" + ednsdlReqResp.dpId + " - clientId:" + ednsdlReqResp.clientId + " - isin:" + ednsdlReqResp.isin + " - BrokerOrdrNo:" + ednsdlReqResp.BrokerOrdrNo + " - channel:" + ednsdlReqResp.BlkQty + " - TransRefNum:" + ednsdlReqResp.TransRefNum + " - transdata:" + jsonData.ToString() + " - Status:" + ednsdlReqResp.Status + " - strEDISRefNo:" + strEDISRefNo + " - strxmldata:" + strxmldata);
-                            dsRespData = oDbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", ednsdlReqResp.RefNum, ednsdlReqResp.dpId, ednsdlReqResp.clientId, ednsdlReqResp.isin, ednsdlReqResp.BrokerOrdrNo, Convert.ToInt32(ednsdlReqResp.BlkQty), ednsdlReqResp.TransRefNum, jsonData.ToString(), ednsdlReqResp.Status, "", "", "", strEDISRefNo, strxmldata, ednsdlReqResp.Depository);
+                            ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS DB Insertion: ", "RefNum:" + ednsdlReqResp.RefNum + " - dpid:" + ednsdlReqResp.dpId + " - clientId:" + ednsdlReqResp.clientId + " - isin:" + ednsdlReqResp.isin + " - BrokerOrdrNo:" + ednsdlReqResp.BrokerOrdrNo + " - channel:" + ednsdlReqResp.BlkQty + " - TransRefNum:" + ednsdlReqResp.TransRefNum + " - transdata:" + jsonData + " - Status:" + ednsdlReqResp.Status + " - strEDISRefNo:" + strEDISRefNo + " - strxmldata:" + strxmldata);
+                            dsRespData = oDbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", ednsdlReqResp.RefNum, ednsdlReqResp.dpId, ednsdlReqResp.clientId, ednsdlReqResp.isin, ednsdlReqResp.BrokerOrdrNo, Convert.ToInt32(ednsdlReqResp.BlkQty), ednsdlReqResp.TransRefNum, jsonData, ednsdlReqResp.Status, "", "", "", strEDISRefNo, strxmldata, ednsdlReqResp.Depository);
                             if (dsRespData != null && dsRespData.Tables.Count > 1 && dsRespData.Tables[0].Rows.Count > 0 && dsRespData.Tables[1].Rows.Count > 0)
                             {
                                 DataView dvConfirmed = dsRespData.Tables[0].DefaultView;
@@ -104,7 +104,7 @@ namespace ElleVia.WA.account
                         }
                         else
                         {
-                            dsRespData = oDbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", ednsdlReqResp.RefNum, ednsdlReqResp.dpId, ednsdlReqResp.clientId, ednsdlReqResp.isin, ednsdlReqResp.BrokerOrdrNo, 0, ednsdlReqResp.TransRefNum, jsonData.ToString(), ednsdlReqResp.Status, "", ednsdlReqResp.StatusCode, ednsdlReqResp.Remark, strEDISRefNo, strxmldata, ednsdlReqResp.Depository);
+                            dsRespData = oDbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", ednsdlReqResp.RefNum, ednsdlReqResp.dpId, ednsdlReqResp.clientId, ednsdlReqResp.isin, ednsdlReqResp.BrokerOrdrNo, 0, ednsdlReqResp.TransRefNum, jsonData, ednsdlReqResp.Status, "", ednsdlReqResp.StatusCode, ednsdlReqResp.Remark, strEDISRefNo, strxmldata, ednsdlReqResp.Depository);
                         }
                         #endregion
                     }
@@ -116,7 +116,7 @@ namespace ElleVia.WA.account
                         NSDLRevokeRespDtls revokeParsedData = JsonConvert.DeserializeObject<NSDLRevokeRespDtls>(jsonData);
 
                         #region "Revoke - Success"
-                        status = Convert.ToString(revokeParsedData.resStatus) == "00" ? "Success".ToUpper() : "Failure".ToUpper();
+                        status = revokeParsedData.resStatus == "00" ? "Success".ToUpper() : "Failure".ToUpper();
                         if (status.ToUpper() == "Success".ToUpper())
                         {
                             #region "success data"
@@ -151,8 +151,8 @@ namespace ElleVia.WA.account
                         #endregion
                         if (ednsdlReqResp.Status.ToUpper() == "Success".ToUpper())
                         {
-                            ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS DB Insertion: ", "RefNum:" + ednsdlReqResp.RefNum + " - dpid:" + ednsdlReqResp.dpId + " - clientId:" + ednsdlReqResp.clientId + " - isin:" + ednsdlReqResp.isin + " - BrokerOrdrNo:" + ednsdlReqResp.BrokerOrdrNo + " - channel:" + 0 + " - TransRefNum:" + ednsdlReqResp.TransRefNum + " - transdata:" + jsonData.ToString() + " - Status:" + ednsdlReqResp.Status + " - strRemark:" + ednsdlReqResp.Remark + " - strxmldata:" + strxmldata);
-                            dsRespData = oDbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", ednsdlReqResp.RefNum, ednsdlReqResp.dpId, ednsdlReqResp.clientId, "", ednsdlReqResp.BrokerOrdrNo, 0, ednsdlReqResp.TransRefNum, jsonData.ToString(), ednsdlReqResp.Status, "", ednsdlReqResp.StatusCode, ednsdlReqResp.Remark, "", strxmldata, ednsdlReqResp.Depository);
+                            ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS DB Insertion: ", "RefNum:" + ednsdlReqResp.RefNum + " - dpid:" + ednsdlReqResp.dpId + " - clientId:" + ednsdlReqResp.clientId + " - isin:" + ednsdlReqResp.isin + " - BrokerOrdrNo:" + ednsdlReqResp.BrokerOrdrNo + " - channel:" + 0 + " - TransRefNum:" + ednsdlReqResp.TransRefNum + " - transdata:" + jsonData + " - Status:" + ednsdlReqResp.Status + " - strRemark:" + ednsdlReqResp.Remark + " - strxmldata:" + strxmldata);
+                            dsRespData = oDbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", ednsdlReqResp.RefNum, ednsdlReqResp.dpId, ednsdlReqResp.clientId, "", ednsdlReqResp.BrokerOrdrNo, 0, ednsdlReqResp.TransRefNum, jsonData, ednsdlReqResp.Status, "", ednsdlReqResp.StatusCode, ednsdlReqResp.Remark, "", strxmldata, ednsdlReqResp.Depository);
                             if (dsRespData != null && dsRespData.Tables.Count > 1 && dsRespData.Tables[0].Rows.Count > 0 && dsRespData.Tables[1].Rows.Count > 0)
                             {
                                 DataView dvConfirmed = dsRespData.Tables[0].DefaultView;
@@ -164,7 +164,7 @@ namespace ElleVia.WA.account
                         }
                         else
                         {
-                            dsRespData = oDbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", ednsdlReqResp.RefNum, ednsdlReqResp.dpId, ednsdlReqResp.clientId, ednsdlReqResp.isin, ednsdlReqResp.BrokerOrdrNo, 0, ednsdlReqResp.TransRefNum, jsonData.ToString(), ednsdlReqResp.Status, "", ednsdlReqResp.StatusCode, ednsdlReqResp.Remark, strEDISRefNo, strxmldata, ednsdlReqResp.Depository);
+                            dsRespData = oDbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", ednsdlReqResp.RefNum, ednsdlReqResp.dpId, ednsdlReqResp.clientId, ednsdlReqResp.isin, ednsdlReqResp.BrokerOrdrNo, 0, ednsdlReqResp.TransRefNum, jsonData, ednsdlReqResp.Status, "", ednsdlReqResp.StatusCode, ednsdlReqResp.Remark, strEDISRefNo, strxmldata, ednsdlReqResp.Depository);
                         }
                     }
                     #endregion
@@ -252,8 +252,8 @@ namespace ElleVia.WA.account
                                     webRequest.ContentType = "application/x-www-form-urlencoded";
                                     webRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; SV1; CK={CVxk71YSfgiE6+6P6ftT7lWzblrdvMbRqavYf/6OcMIH8wfE6iK7TNkcwFAsxeChX7qRAlQhvPWso3KI6Jthvnvls9scl+OnAEhsgv+tuvs=}; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
                                     string strPostData = "Response=" + HttpUtility.UrlEncode(JsonConvert.SerializeObject(objPostResponse));
-                                    ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS RESPONSE TO URL: ", strPostData.ToString());
-                                    byte[] postBytes = Encoding.UTF8.GetBytes(strPostData.ToString());
+                                    ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS RESPONSE TO URL: ", strPostData);
+                                    byte[] postBytes = Encoding.UTF8.GetBytes(strPostData);
                                     webRequest.ContentLength = postBytes.Length;
                                     webRequest.AllowAutoRedirect = true;
                                     Stream requestStream = webRequest.GetRequestStream();
@@ -266,7 +266,7 @@ namespace ElleVia.WA.account
                         catch (Exception exceptionResp)
                         {
                             ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS Response Exceeption: ", exceptionResp.ToString());
-                            ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS Response Exceeption: ", "Kindly check EDIS_POST_RESPONSE_URL in web.config file. " + exceptionResp.Message.ToString());
+                            ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx.cs", "EDIS Response Exceeption: ", "Kindly check EDIS_POST_RESPONSE_URL in web.config file. " + exceptionResp.Message);
                         }
                     }
                     catch (Exception)
@@ -279,7 +279,7 @@ namespace ElleVia.WA.account
             }
             catch (Exception exc)
             {
-                ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx", "EDIS NSDL Response Exception: ", exc.Message.ToString());
+                ErrorLog.WriteLog("EDISNSDLGatewayResponse.aspx", "EDIS NSDL Response Exception: ", exc.Message);
             }
         }
     }
