@@ -206,7 +206,7 @@ namespace ElleVia.WA.account
                         {
                             if (ednsdlReqResp.UserId == null || ednsdlReqResp.GroupId == null || ednsdlReqResp.ReqId == null)
                             {
-                                if (ednsdlReqResp.Depository == "NSDL" && dsRespData != null && dsRespData.Tables.Count > 1 && dsRespData.Tables[1].Rows.Count > 0)
+                                if (ednsdlReqResp.Depository == Constants.C_S_NSDL && dsRespData != null && dsRespData.Tables.Count > 1 && dsRespData.Tables[1].Rows.Count > 0)
                                 {
                                     ednsdlReqResp.UserId = Convert.ToString(dsRespData.Tables[1].Rows[0]["UserId"]);
                                     ednsdlReqResp.GroupId = Convert.ToString(dsRespData.Tables[1].Rows[0]["GroupId"]);
